@@ -24,6 +24,7 @@ namespace DormeLix.Tests
 
       public UdfTests()
       {
+         // Starts clean of what an earlier run or the Excel stand-in left.
          Dispose();
          Directory.CreateDirectory(_folder);
       }
