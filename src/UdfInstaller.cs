@@ -35,10 +35,13 @@ namespace DormeLix
          }
 
          // Doubled backslashes are collapsed and surrounding quotes stripped, so a quoted or
-         // escaped folder argument resolves to a plain path.
+         // escaped folder argument resolves to a plain path; a network share keeps its leading \\.
+         var isNetworkShare = udfFolderPath.Trim('\"').StartsWith(@"\\");
          udfFolderPath = udfFolderPath
             .Replace("\\\\", "\\")
             .Trim('\"');
+         if (isNetworkShare && !udfFolderPath.StartsWith(@"\\"))
+            udfFolderPath = "\\" + udfFolderPath;
          _logger.Log("Installation folder path: " + udfFolderPath);
          var (udfPath, udfIntellisensePath) = GetUdfAssembliesPaths(udfFolderPath);
          if (udfPath == null)
@@ -63,7 +66,7 @@ namespace DormeLix
       private void RegisterUdf(string udfPath, string udfIntellisensePath, string officeVersion)
       {
          var subKeyPath = @"SOFTWARE\Microsoft\Office\" + officeVersion + @"\Excel\Options";
-         var key = Registry.CurrentUser.OpenSubKey(subKeyPath, true);
+         using var key = Registry.CurrentUser.OpenSubKey(subKeyPath, true);
          if (key == null)
          {
             _logger.Log("REG key does not exist: " + subKeyPath);
@@ -157,7 +160,7 @@ namespace DormeLix
       private static void UnregisterUdf(string officeVersion)
       {
          var subKeyPath = @"SOFTWARE\Microsoft\Office\" + officeVersion + @"\Excel\Options";
-         var key = Registry.CurrentUser.OpenSubKey(subKeyPath, true);
+         using var key = Registry.CurrentUser.OpenSubKey(subKeyPath, true);
          if (key == null)
             return;
 
@@ -211,7 +214,7 @@ namespace DormeLix
       /// </summary>
       private BinaryType? GetOfficeBitness()
       {
-         var parKey = Registry.LocalMachine.OpenSubKey(
+         using var parKey = Registry.LocalMachine.OpenSubKey(
                                                        @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe",
                                                        false);
          if (parKey == null)

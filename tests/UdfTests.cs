@@ -9,7 +9,8 @@ namespace DormeLix.Tests
    /// <summary>
    /// Runs the program as a user does and reads the registry and the log file afterwards. Each test
    /// makes the registry state that an installed Excel leaves and removes it again; the tests share
-   /// one class so that they run one at a time.
+   /// one class so that they run one at a time. Mono drops every handle to a key when the program
+   /// closes its own, so the tests open the keys again after a run.
    /// </summary>
    public class UdfTests : IDisposable
    {
@@ -20,7 +21,9 @@ namespace DormeLix.Tests
       private static readonly string _settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                                                   "Zaltavan",
                                                                   "User settings.xml");
-      private readonly string _folder = Path.Combine(Path.GetTempPath(), "udf tests " + Guid.NewGuid());
+      // Written as a network share (\\server\share), which Mono on Linux takes as a folder under the
+      // current one.
+      private readonly string _folder = @"\\udf tests " + Guid.NewGuid();
 
       public UdfTests()
       {
@@ -58,6 +61,8 @@ namespace DormeLix.Tests
 
          var log = Run("udf", "-i", _folder);
          Run("udf", "-i", _folder);
+         office16 = Options("16.0");
+         office14 = Options("14.0");
 
          Assert.DoesNotContain("earlier run", log);
          Assert.Contains("Name = OPEN4", log);
@@ -83,6 +88,8 @@ namespace DormeLix.Tests
          office14.SetValue("OPEN", "/R \"C:\\udf\\ZaltaVan_Excel_UDF.xll\"");
 
          Run("udf", "-u");
+         office16 = Options("16.0");
+         office14 = Options("14.0");
 
          Assert.Equal(new[] { "OPEN", "Path" }, office16.GetValueNames().OrderBy(n => n));
          Assert.Empty(office14.GetValueNames());
@@ -99,6 +106,7 @@ namespace DormeLix.Tests
          var office16 = Options("16.0");
 
          Run("udf", "-i", _folder);
+         office16 = Options("16.0");
 
          Assert.Equal(Quoted(files), new[] { office16.GetValue("OPEN"), office16.GetValue("OPEN1") });
       }
@@ -114,6 +122,7 @@ namespace DormeLix.Tests
          File.WriteAllText(_settingsPath, "<Settings>\n  < excel.ShouldUseIntelliSense type=\"Boolean\"  value=\"FALSE\"/>\n</Settings>");
 
          var log = Run("udf", "-i", _folder);
+         office16 = Options("16.0");
 
          Assert.Contains("[User settings] Intellisense are not installed.", log);
          Assert.Equal(new[] { "OPEN", "OPEN1" }, office16.GetValueNames().OrderBy(n => n));
@@ -143,6 +152,7 @@ namespace DormeLix.Tests
          var office16 = Options("16.0");
 
          Run("udf", "-i", "\"" + _folder + "\"");
+         office16 = Options("16.0");
 
          Assert.Equal(Quoted(files), new[] { office16.GetValue("OPEN"), office16.GetValue("OPEN1") });
       }
