@@ -103,10 +103,10 @@ namespace DormeLix.Tests
          WriteExcel(machine, peSignature);
          var files = WriteXlls("ZaltaVan_Excel_UDF.xll", "ZaltaVan_Excel_UDF_IntelliSense.xll");
          WriteXlls("ZaltaVan_Excel_UDF64.xll", "ZaltaVan_Excel_UDF_IntelliSense64.xll");
-         var office16 = Options("16.0");
+         Options("16.0");
 
          Run("udf", "-i", _folder);
-         office16 = Options("16.0");
+         var office16 = Options("16.0");
 
          Assert.Equal(Quoted(files), new[] { office16.GetValue("OPEN"), office16.GetValue("OPEN1") });
       }
@@ -149,10 +149,10 @@ namespace DormeLix.Tests
       {
          WriteExcel(0x8664);
          var files = WriteXlls("ZaltaVan_Excel_UDF64.xll", "ZaltaVan_Excel_UDF_IntelliSense64.xll");
-         var office16 = Options("16.0");
+         Options("16.0");
 
          Run("udf", "-i", "\"" + _folder + "\"");
-         office16 = Options("16.0");
+         var office16 = Options("16.0");
 
          Assert.Equal(Quoted(files), new[] { office16.GetValue("OPEN"), office16.GetValue("OPEN1") });
       }
