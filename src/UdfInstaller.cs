@@ -94,23 +94,23 @@ namespace DormeLix
 
          // With OPEN and OPEN3 present the index is 3, giving OPEN4 here and OPEN5 for
          // IntelliSense; with none, OPEN and OPEN1.
-         var valueName1 = UDF_PATH_REG_VALUE_NAME + (valueIndex == -1 ? "" : (valueIndex + 1).ToString());
+         var udfValueName = UDF_PATH_REG_VALUE_NAME + (valueIndex == -1 ? "" : (valueIndex + 1).ToString());
          // "/R" loads the add-in read-only; the path is quoted because it may contain spaces.
-         var valueData = "/R \"" + udfPath + "\"";
-         key.SetValue(valueName1, valueData);
+         var udfValueData = "/R \"" + udfPath + "\"";
+         key.SetValue(udfValueName, udfValueData);
          _logger.Log("UDF installation successful in REG key: " + subKeyPath);
-         _logger.Log("Name = " + valueName1);
-         _logger.Log("Value = " + valueData);
+         _logger.Log("Name = " + udfValueName);
+         _logger.Log("Value = " + udfValueData);
 
          if (IntellisenseMustBeInstalled())
          {
-            var valueName2 = UDF_PATH_REG_VALUE_NAME + (valueIndex == -1 ? "1" : (valueIndex + 2).ToString());
-            var valueData2 = "/R \"" + udfIntellisensePath + "\"";
-            key.SetValue(valueName2, valueData2);
+            var intellisenseValueName = UDF_PATH_REG_VALUE_NAME + (valueIndex == -1 ? "1" : (valueIndex + 2).ToString());
+            var intellisenseValueData = "/R \"" + udfIntellisensePath + "\"";
+            key.SetValue(intellisenseValueName, intellisenseValueData);
 
             _logger.Log("Intellisense installation successful in REG key: " + subKeyPath);
-            _logger.Log("Name = " + valueName2);
-            _logger.Log("Value = " + valueData2);
+            _logger.Log("Name = " + intellisenseValueName);
+            _logger.Log("Value = " + intellisenseValueData);
          }
          else
          {
