@@ -196,16 +196,16 @@ namespace DormeLix
          // If bitness cannot be found this defaults to 0, the 32-bit value, so the 32-bit files
          // are chosen.
          var bitness = GetOfficeBitness().GetValueOrDefault();
-         var filePath1 = Path.Combine(directoryName, GetUdfXll(bitness));
-         var filePath2 = Path.Combine(directoryName, GetUdfIntellisenseXll(bitness));
+         var udfPath = Path.Combine(directoryName, GetUdfXll(bitness));
+         var udfIntellisensePath = Path.Combine(directoryName, GetUdfIntellisenseXll(bitness));
          // Both files must exist; otherwise install stops before anything is unregistered.
-         if (!File.Exists(filePath1) || !File.Exists(filePath2))
+         if (!File.Exists(udfPath) || !File.Exists(udfIntellisensePath))
          {
-            _logger.Log("The UDF files don't exist: '" + filePath1 + "'");
+            _logger.Log("The UDF files don't exist: '" + udfPath + "'");
             return (null, null);
          }
 
-         return (filePath1, filePath2);
+         return (udfPath, udfIntellisensePath);
       }
 
       /// <summary>
