@@ -214,17 +214,17 @@ namespace DormeLix
       /// </summary>
       private BinaryType? GetOfficeBitness()
       {
-         using var parKey = Registry.LocalMachine.OpenSubKey(
+         using var excelAppPathKey = Registry.LocalMachine.OpenSubKey(
                                                        @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe",
                                                        false);
-         if (parKey == null)
+         if (excelAppPathKey == null)
          {
             _logger.Log("Cannot install UDF libraries: unable to determine bitness of Excel.");
             return null;
          }
 
-         var officeBinaryPath = parKey.GetValue("")
-                                      ?.ToString();
+         var officeBinaryPath = excelAppPathKey.GetValue("")
+                                               ?.ToString();
          var binType = GetBinaryType(officeBinaryPath);
          _logger.Log("Excel binary type = " + binType);
          return binType;
